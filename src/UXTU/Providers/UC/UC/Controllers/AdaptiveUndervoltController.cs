@@ -693,7 +693,7 @@ public sealed class AdaptiveUndervoltController : IDisposable
         public StateStore(PersistenceChannel channel)
         {
             var folder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                 "AutoOC",
                 "AdaptiveUndervolt");
 
