@@ -23,11 +23,15 @@ public sealed class PerformanceCounter : IDisposable
         [("System", "Context Switches/sec")] = (Kind.PerSecond, root => (Row(root, "stat", "ctxt").First(), 0)),
         [("System", "Processor Queue Length")] = (Kind.Current, root => (Row(root, "stat", "procs_running").First(), 0)),
         [("System", "System Calls/sec")] = (Kind.PerSecond, root => (SystemCalls(root), 0)),
-        [("System", "Exception Dispatches/sec")] = (Kind.PerSecond, root => (new[] { "ERR", "Err", "MCE" }.Sum(name => Row(root, "interrupts", name + ":").Sum()), 0)),
+        [("System", "Exception Dispatches/sec")] = (Kind.PerSecond, root => (Rows(root, "interrupts", "ERR:", "Err:", "MCE:").Sum(row => row.Sum()), 0)),
         [("Memory", "Page Faults/sec")] = (Kind.PerSecond, root => (Row(root, "vmstat", "pgfault").First(), 0)),
-        [("Memory", "Transition Faults/sec")] = (Kind.PerSecond, root => (Row(root, "vmstat", "pgfault").First() - Row(root, "vmstat", "pgmajfault").First(), 0)),
+        [("Memory", "Transition Faults/sec")] = (Kind.PerSecond, root =>
+        {
+            var faults = Rows(root, "vmstat", "pgfault", "pgmajfault");
+            return (faults[0].First() - faults[1].First(), 0);
+        }),
         [("Memory", "Pages Input/sec")] = (Kind.PerSecond, root => (KibToPages(Row(root, "vmstat", "pgpgin").First()), 0)),
-        [("Memory", "Pages/sec")] = (Kind.PerSecond, root => (KibToPages(Row(root, "vmstat", "pgpgin").First() + Row(root, "vmstat", "pgpgout").First()), 0)),
+        [("Memory", "Pages/sec")] = (Kind.PerSecond, root => (KibToPages(Rows(root, "vmstat", "pgpgin", "pgpgout").Sum(row => row.First())), 0)),
         [("Memory", "Available MBytes")] = (Kind.Current, root => (Row(root, "meminfo", "MemAvailable:").First() / 1024, 0)),
     };
 
@@ -79,19 +83,32 @@ public sealed class PerformanceCounter : IDisposable
     {
     }
 
-    // The numbers after `key` on the first line of the proc file that starts with it; none when no line does.
-    private static double[] Row(string root, string file, string key)
+    private static double[] Row(string root, string file, string key) => Rows(root, file, key)[0];
+
+    // In one read of the proc file, for each key the numbers after it on the first line that starts with it;
+    // none when no line does.
+    private static double[][] Rows(string root, string file, params string[] keys)
     {
+        var rows = new double[keys.Length][];
+        Array.Fill(rows, []);
+        var found = new bool[keys.Length];
+        var left = keys.Length;
         foreach (var line in File.ReadLines(Path.Combine(root, file)))
         {
             var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length > 0 && parts[0] == key)
+            var index = parts.Length > 0 ? Array.IndexOf(keys, parts[0]) : -1;
+            if (index >= 0 && !found[index])
             {
-                return parts.Skip(1).TakeWhile(p => double.TryParse(p, out _)).Select(double.Parse).ToArray();
+                found[index] = true;
+                rows[index] = parts.Skip(1).TakeWhile(p => double.TryParse(p, out _)).Select(double.Parse).ToArray();
+                if (--left == 0)
+                {
+                    break;
+                }
             }
         }
 
-        return [];
+        return rows;
     }
 
     // The `cpu` line of /proc/stat: user nice system idle iowait irq softirq steal, missing ones read as 0.
@@ -108,7 +125,7 @@ public sealed class PerformanceCounter : IDisposable
         {
             try
             {
-                calls += Row(process, "io", "syscr:").Concat(Row(process, "io", "syscw:")).Sum();
+                calls += Rows(process, "io", "syscr:", "syscw:").Sum(row => row.Sum());
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {

@@ -7,8 +7,6 @@ namespace AutoOC.Tests;
 [Collection("Host")]
 public sealed class ControllerTests
 {
-    private const string DisplayReset = "Display driver stopped responding and has successfully recovered.";
-
     [Fact]
     public void Steps_down_every_stable_threshold_updates_to_the_minimum()
     {
@@ -53,13 +51,13 @@ public sealed class ControllerTests
         var igpu = new AdaptiveUndervoltController(monitor, minOffset: -10, stableThreshold: 1, isIgpu: true);
         igpu.RecordAppliedOffset(-10);
 
-        rig.WriteEvent("Display", 4101, 3, DisplayReset);
+        rig.WriteEvent("Display", 4101, 3, Rig.DisplayReset);
         Assert.True(Rig.Until(() => Rig.Tick(igpu) != -10));
         Assert.Equal(-8, igpu.GetCurrentOffset());
         Assert.Equal(-10, igpu.GetLastUnstableOffset());
         Assert.Equal(-8, igpu.GetLearnedSafeFloorLight());
 
-        rig.WriteEvent("Display", 4101, 3, DisplayReset);
+        rig.WriteEvent("Display", 4101, 3, Rig.DisplayReset);
         Assert.True(Rig.Until(() => Rig.Tick(igpu) != -8));
         Assert.Equal(-4, igpu.GetCurrentOffset());
         Assert.Equal(-8, igpu.GetLastUnstableOffset());
@@ -95,7 +93,7 @@ public sealed class ControllerTests
         var igpu = new AdaptiveUndervoltController(monitor, minOffset: -10, isIgpu: true);
         igpu.RecordAppliedOffset(-10);
 
-        rig.WriteEvent("Display", 4101, 3, DisplayReset);
+        rig.WriteEvent("Display", 4101, 3, Rig.DisplayReset);
         Assert.True(Rig.Until(() => Rig.Tick(igpu) != -10));
 
         Assert.Equal(-8, igpu.GetLearnedSafeFloorHeavy());

@@ -43,7 +43,7 @@ public sealed class MonitorTests
         using var rig = new Rig();
         var monitor = rig.Add(new InstabilityMonitor(gpuWarningThreshold: 16));
 
-        rig.WriteEvent("Display", 4101, 3, "Display driver stopped responding and has successfully recovered.");
+        rig.WriteEvent("Display", 4101, 3, Rig.DisplayReset);
 
         Assert.True(Rig.Until(monitor.IsGpuUnstable));
         Assert.False(monitor.IsGpuUnstable());
@@ -56,7 +56,7 @@ public sealed class MonitorTests
         var monitor = rig.Add(new InstabilityMonitor(gpuWarningThreshold: 16));
 
         rig.WriteEvent("WHEA-Logger", 18, 2, ProcessorError);
-        rig.WriteEvent("Display", 4101, 3, "Display driver stopped responding and has successfully recovered.");
+        rig.WriteEvent("Display", 4101, 3, Rig.DisplayReset);
         Thread.Sleep(1000);
 
         Assert.True(monitor.IsAnyUnstable());
@@ -71,7 +71,7 @@ public sealed class MonitorTests
         var monitor = rig.Add(new InstabilityMonitor(gpuWarningThreshold: 16));
 
         monitor.Stop();
-        rig.WriteEvent("Display", 4101, 3, "Display driver stopped responding and has successfully recovered.");
+        rig.WriteEvent("Display", 4101, 3, Rig.DisplayReset);
 
         Assert.False(Rig.Until(monitor.IsGpuUnstable, seconds: 1));
     }

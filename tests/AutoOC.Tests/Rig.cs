@@ -31,6 +31,8 @@ public sealed class HostFixture : IDisposable
 // One test's own state folder, event folder and proc folder, whose `cpu` line runs at Load percent busy.
 public sealed class Rig : IDisposable
 {
+    public const string DisplayReset = "Display driver stopped responding and has successfully recovered.";
+
     private readonly List<InstabilityMonitor> monitors = new();
     private readonly Timer clock;
     private long busy;
