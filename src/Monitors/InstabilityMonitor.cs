@@ -305,16 +305,20 @@ public sealed class InstabilityMonitor {
 
     private void TrackWheaRate() {
         var now = DateTime.UtcNow;
-        wheaEventTimes.Enqueue(now);
-        while (wheaEventTimes.Count > 0 && (now - wheaEventTimes.Peek()) > wheaRateWindow)
-            wheaEventTimes.Dequeue();
+        lock (wheaEventTimes) {
+            wheaEventTimes.Enqueue(now);
+            while (wheaEventTimes.Count > 0 && (now - wheaEventTimes.Peek()) > wheaRateWindow)
+                wheaEventTimes.Dequeue();
+        }
     }
 
     private bool IsWheaRateHigh() {
         var now = DateTime.UtcNow;
-        while (wheaEventTimes.Count > 0 && (now - wheaEventTimes.Peek()) > wheaRateWindow)
-            wheaEventTimes.Dequeue();
-        return wheaEventTimes.Count >= wheaRateThreshold;
+        lock (wheaEventTimes) {
+            while (wheaEventTimes.Count > 0 && (now - wheaEventTimes.Peek()) > wheaRateWindow)
+                wheaEventTimes.Dequeue();
+            return wheaEventTimes.Count >= wheaRateThreshold;
+        }
     }
 
     private readonly Queue<float> interruptHistory = new();
