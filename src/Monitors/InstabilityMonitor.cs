@@ -304,8 +304,8 @@ public sealed class InstabilityMonitor {
     }
 
     private void TrackWheaRate() {
-        var now = DateTime.UtcNow;
         lock (wheaEventTimes) {
+            var now = DateTime.UtcNow;
             wheaEventTimes.Enqueue(now);
             while (wheaEventTimes.Count > 0 && (now - wheaEventTimes.Peek()) > wheaRateWindow)
                 wheaEventTimes.Dequeue();
