@@ -394,7 +394,7 @@ public sealed class InstabilityMonitor {
 
             bool sIntSpike = IsSpikeAdaptive(interruptHistory, interrupts, absoluteThreshold, effSpikeMult);
             bool sCtxSpike = IsSpikeAdaptive(contextSwitchHistory, contextSwitch, absoluteThreshold, effSpikeMult);
-            bool sTailSpike = IsSpikeAdaptive(transitionFaultHistory, transitionFault, absoluteThreshold, effSpikeMult);
+            bool sTransitionSpike = IsSpikeAdaptive(transitionFaultHistory, transitionFault, absoluteThreshold, effSpikeMult);
             bool sQueueSpike = IsSpikeAdaptive(processorQueueHistory, queueLen, 2, effSpikeMult);
             bool sCallsSpike = IsSpikeAdaptive(systemCallsHistory, sysCalls, 0, effSpikeMult);
             bool sPagesInSpike = IsSpikeAdaptive(pagesInputHistory, pagesIn, 0, effSpikeMult);
@@ -408,7 +408,7 @@ public sealed class InstabilityMonitor {
 
             interruptSpikeBits = PushBit(interruptSpikeBits, sIntSpike);
             contextSpikeBits = PushBit(contextSpikeBits, sCtxSpike);
-            transitionSpikeBits = PushBit(transitionSpikeBits, sTailSpike);
+            transitionSpikeBits = PushBit(transitionSpikeBits, sTransitionSpike);
             queueSpikeBits = PushBit(queueSpikeBits, sQueueSpike);
             sysCallsSpikeBits = PushBit(sysCallsSpikeBits, sCallsSpike);
             pagesInSpikeBits = PushBit(pagesInSpikeBits, sPagesInSpike);
@@ -422,7 +422,7 @@ public sealed class InstabilityMonitor {
 
             bool cIntSpike = PopCount(interruptSpikeBits) >= 2;
             bool cCtxSpike = PopCount(contextSpikeBits) >= 2;
-            bool cTailSpike = PopCount(transitionSpikeBits) >= 2;
+            bool cTransitionSpike = PopCount(transitionSpikeBits) >= 2;
             bool cQueueSpike = PopCount(queueSpikeBits) >= 2;
             bool cCallsSpike = PopCount(sysCallsSpikeBits) >= 2;
             bool cPagesInSpike = PopCount(pagesInSpikeBits) >= 2;
@@ -435,21 +435,21 @@ public sealed class InstabilityMonitor {
             bool cExDispSpike = PopCount(exceptionDispatchesSpikeBits) >= 2;
 
             bool cQueueSus = IsSustainedHigh(processorQueueHistory, 8, 2.0f);
-            bool cTailSus = IsSustainedHigh(transitionFaultHistory, 8, 2.0f);
+            bool cTransitionSus = IsSustainedHigh(transitionFaultHistory, 8, 2.0f);
 
             int coreSignals =
-                (cIntSpike ? 1 : 0) + (cCtxSpike ? 1 : 0) + (cTailSpike ? 1 : 0) + (cQueueSpike ? 1 : 0) +
+                (cIntSpike ? 1 : 0) + (cCtxSpike ? 1 : 0) + (cTransitionSpike ? 1 : 0) + (cQueueSpike ? 1 : 0) +
                 (cCallsSpike ? 1 : 0) + (cPagesInSpike ? 1 : 0) + (cPagesPerSpike ? 1 : 0) + (cPageFaultsSpike ? 1 : 0) +
                 (cAvailDrop ? 1 : 0) + (cIntTimeSpike ? 1 : 0) + (cDpcTimeSpike ? 1 : 0) + (cDpcsQSpike ? 1 : 0) +
                 (cExDispSpike ? 1 : 0) +
-                (cQueueSus ? 1 : 0) + (cTailSus ? 1 : 0);
+                (cQueueSus ? 1 : 0) + (cTransitionSus ? 1 : 0);
 
             if (cpuScore > 0) cpuScore = Math.Max(0, cpuScore - 2);
             if (gpuScore > 0) gpuScore = Math.Max(0, gpuScore - 1);
 
             if (cIntSpike) cpuScore += 2;
             if (cCtxSpike) cpuScore += 2;
-            if (cTailSpike) cpuScore += 2;
+            if (cTransitionSpike) cpuScore += 2;
             if (cQueueSpike) cpuScore += 1;
             if (cCallsSpike) cpuScore += 1;
             if (cPagesInSpike) cpuScore += 1;
@@ -461,7 +461,7 @@ public sealed class InstabilityMonitor {
             if (cDpcsQSpike) cpuScore += 2;
             if (cExDispSpike) cpuScore += isHighLoad ? 3 : 2;
             if (cQueueSus) cpuScore += 2;
-            if (cTailSus) cpuScore += 2;
+            if (cTransitionSus) cpuScore += 2;
 
             if (coreSignals >= 4) cpuScore += isHighLoad ? 3 : 2;
             if (coreSignals >= 7) cpuScore += 3;
