@@ -187,8 +187,7 @@ public sealed class InstabilityMonitor {
 
         TrackWheaRate();
 
-        int id = rec.Id;
-        if (IsHardCpuMemWhea(rec, id)) {
+        if (IsHardCpuMemWhea(rec, rec.Id)) {
             cpuInstabilityFlag = true;
             cpuScore = requiredCpuAnomalies;
             return;
