@@ -142,9 +142,6 @@ public sealed class AdaptiveUndervoltController : IDisposable
         PersistState(cleanExit: false, userStopped: false, lastAppliedOffset: this.currentOffset, lastAppliedBand: GetCurrentBand());
 
         AppDomain.CurrentDomain.ProcessExit += (_, _) => MarkCleanExitBestEffort();
-        AppDomain.CurrentDomain.UnhandledException += static (_, _) =>
-        {
-        };
     }
 
     public int UpdateOffset()
